@@ -1,7 +1,7 @@
 /*
  * Plain data holders cover catalogue products, the manager's own release, account details,
  * device-pairing replies and local installation records. ProductTile pairs one catalogue product
- * with its optional installation for display. It derives all its texts and flags from Product,
+ * with its optional installation for display. It derives all its texts and flags from Product, Owned,
  * Installation, IsPreviewOnly and IsBusy. Installation changes only through SetInstallation and
  * busy state only through IsBusy, so those two places raise PropertyChanged for every value that
  * depends on them.
@@ -51,6 +51,12 @@ public sealed class MeResponse
     public string Name { get; set; } = "";
     public string Email { get; set; } = "";
     public bool Verified { get; set; }
+    /// <summary>
+    /// Ids of the products the account holds a licence for.
+    /// </summary>
+    public List<string> Licenses { get; set; } = [];
+
+    public bool Owns(string productId) => Licenses.Contains(productId);
 }
 
 public sealed class PairStartResponse
@@ -77,6 +83,13 @@ public sealed class InstalledProduct
     /// throw and IsOnDisk return false.
     /// </summary>
     public string Scope { get; set; } = "user";
+
+    /// <summary>
+    /// The version label of an installed product: the recorded version, or the catalogue's version
+    /// when the record holds none.
+    /// </summary>
+    public static string TranslateVersion(InstalledProduct installed, HubProduct product)
+        => string.IsNullOrEmpty(installed.Version) ? product.Version : installed.Version;
 }
 
 public sealed class ProductTile : INotifyPropertyChanged
@@ -84,6 +97,10 @@ public sealed class ProductTile : INotifyPropertyChanged
     public HubProduct Product { get; }
     public InstalledProduct? Installation { get; private set; }
     public bool IsPreviewOnly { get; }
+    /// <summary>
+    /// The version label worked out when the tile was built.
+    /// </summary>
+    public string VersionLabel { get; } = "";
 
     public string Name => Product.Name;
     /// <summary>
@@ -95,7 +112,7 @@ public sealed class ProductTile : INotifyPropertyChanged
     public string Description => Product.Description;
     public string Category => Product.Category.ToUpperInvariant();
     public string PriceText => Product.PriceText;
-    public bool Owned => Product.Owned;
+    public bool Owned { get; }
     public bool Installed => Installation is not null;
     /// <summary>
     /// Goes through PathFor, so a record with an invalid scope or file name makes reading this
@@ -111,11 +128,11 @@ public sealed class ProductTile : INotifyPropertyChanged
     /// an owned product installed at 1.2.0 with 1.3.0 online shows "UPDATE VERFÜGBAR" and the
     /// action "Aktualisieren".
     /// </summary>
-    public string StateText => IsPreviewOnly ? "VORSCHAU · NICHT VERBUNDEN" : Product.Owned ? Installed ? HasUpdate ? "UPDATE VERFÜGBAR" : "INSTALLIERT" : "BEREIT ZUR INSTALLATION" : "NICHT FREIGESCHALTET";
+    public string StateText => IsPreviewOnly ? "VORSCHAU · NICHT VERBUNDEN" : Owned ? Installed ? HasUpdate ? "UPDATE VERFÜGBAR" : "INSTALLIERT" : "BEREIT ZUR INSTALLATION" : "NICHT FREIGESCHALTET";
     /// <summary>
     /// Unowned products split on IsFree: free ones offer "Lizenz holen", paid ones "Zum Shop".
     /// </summary>
-    public string ActionText => IsPreviewOnly ? "Server einrichten" : Product.Owned ? Installed ? HasUpdate ? "Aktualisieren" : "Neu installieren" : "Installieren" : Product.IsFree ? "Lizenz holen" : "Zum Shop";
+    public string ActionText => IsPreviewOnly ? "Server einrichten" : Owned ? Installed ? HasUpdate ? "Aktualisieren" : "Neu installieren" : "Installieren" : Product.IsFree ? "Lizenz holen" : "Zum Shop";
 
     bool _isBusy;
     /// <summary>
@@ -149,6 +166,17 @@ public sealed class ProductTile : INotifyPropertyChanged
         Product = product;
         Installation = installation;
         IsPreviewOnly = previewOnly;
+        Owned = product.Owned;
+    }
+
+    /// <summary>
+    /// Ownership comes from the account rather than from the catalogue entry.
+    /// </summary>
+    public ProductTile(HubProduct product, bool owned, string version, InstalledProduct? installation)
+        : this(product, installation)
+    {
+        Owned = owned;
+        VersionLabel = version;
     }
 
     /// <summary>

@@ -83,10 +83,10 @@ public sealed class HubClient : IDisposable
         return $"Website-API: HTTP {(int)response.StatusCode} ({response.ReasonPhrase}). Prüfe die Serverinstallation.";
     }
 
-    public Task<CatalogResponse> CatalogAsync(CancellationToken ct)
+    public Task<CatalogResponse> GetCatalogAsync(CancellationToken ct)
         => SendAsync<CatalogResponse>(Request(HttpMethod.Get, "catalog"), ct);
 
-    public Task<MeResponse> MeAsync(CancellationToken ct)
+    public Task<MeResponse> GetMeAsync(CancellationToken ct)
         => SendAsync<MeResponse>(Request(HttpMethod.Get, "me"), ct);
 
     public Task<PairStartResponse> StartPairingAsync(CancellationToken ct)
