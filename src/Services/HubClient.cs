@@ -28,7 +28,11 @@ public sealed class HubClient : IDisposable
     /// Web defaults mean camelCase property names and case-insensitive matching when reading.
     /// </summary>
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
-    private static readonly Uri Endpoint = new("https://pelnodor.example/api/hub.php");
+    /// <summary>
+    /// The website's API folder, taken from PELNODOR_API when it is set.
+    /// </summary>
+    public static readonly string ApiBase = Environment.GetEnvironmentVariable("PELNODOR_API") ?? "https://pelnodor.example/api/";
+    private static readonly Uri Endpoint = new(ApiBase + "hub.php");
 
     public string? Token { get; set; }
 

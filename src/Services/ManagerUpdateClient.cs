@@ -14,7 +14,7 @@ namespace PelnoDor.Hub.Services;
 public sealed class ManagerUpdateClient : IDisposable
 {
     public const string DownloadUrl = "https://pelnodor.example/api/manager-release.php?download=1";
-    private const string ReleaseUrl = "https://pelnodor.example/api/manager-release.php";
+    private static readonly string ReleaseUrl = HubClient.ApiBase + "manager-release.php";
     /// <summary>
     /// This 12-second limit covers the whole check request.
     /// </summary>
