@@ -168,10 +168,12 @@ public static class PluginInstaller
             ZipFileExtensions.ExtractToDirectory(archive, extractionFolder, overwriteFiles: false);
         }
         // Collects every folder and file in the extracted tree named exactly like the plugin,
-        // ignoring case; a folder "Synth.vst3" that also contains a file "Synth.vst3" gives two
-        // matches and is rejected, as is an archive with none.
-        var targetPath = Directory.EnumerateDirectories(extractionFolder, "*", SearchOption.AllDirectories).Where(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))
+        // ignoring case. A match inside a matched folder, such as the binary
+        // "Synth.vst3/Contents/x86_64-win/Synth.vst3" of a bundle, belongs to that bundle and is
+        // not counted; two separate matches are rejected, as is an archive with none.
+        var matches = Directory.EnumerateDirectories(extractionFolder, "*", SearchOption.AllDirectories).Where(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))
             .Concat(Directory.EnumerateFiles(extractionFolder, "*", SearchOption.AllDirectories).Where(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))).ToList();
+        var targetPath = matches.Where(p => !matches.Any(m => p.StartsWith(m + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
         if (targetPath.Count != 1)
             throw new InvalidDataException($"Erwartetes Plugin '{name}' nicht eindeutig im ZIP gefunden (Treffer: {targetPath.Count}).");
         var source = targetPath[0];
