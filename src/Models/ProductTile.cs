@@ -1,10 +1,10 @@
 /*
  * Plain data holders cover catalogue products, the manager's own release, account details,
  * device-pairing replies and local installation records. ProductTile pairs one catalogue product
- * with its optional installation for display. It derives all its texts and flags from Product, Owned,
- * Installation, IsPreviewOnly and IsBusy. Installation changes only through SetInstallation and
- * busy state only through IsBusy, so those two places raise PropertyChanged for every value that
- * depends on them.
+ * with its optional installation for display. It derives all its texts and flags from Product,
+ * Owned, Installation, IsPreviewOnly and IsBusy. Installation changes only through SetInstallation
+ * and busy state only through IsBusy, so those two places raise PropertyChanged for every value
+ * that depends on them.
  */
 using System.ComponentModel;
 using System.Windows;
