@@ -21,6 +21,8 @@ var data = JsonSerializer.Deserialize<HubData>(
 var packages = data.Products.ToDictionary(p => p.Id,
     p => Zip(p.FileName + "/Contents/x86_64-win/" + p.FileName, p.Name + " " + p.Version));
 var releaseFile = Zip("PelnoDor.Hub.exe", "PelnoDor.NET Plugin Manager " + data.Release?.Version);
+var hashes = packages.ToDictionary(p => p.Key, p => Convert.ToHexStringLower(SHA256.HashData(p.Value)));
+var releaseHash = Convert.ToHexStringLower(SHA256.HashData(releaseFile));
 var tokens = new ConcurrentDictionary<string, bool>();
 var licences = new ConcurrentDictionary<string, bool>();
 var pairings = new ConcurrentDictionary<string, Pairing>();
@@ -37,7 +39,7 @@ app.MapGet("/api/hub.php", (HttpContext ctx, string action, string? product) =>
                 {
                     p.Id, p.Name, p.Version, p.Description, p.Category, p.PriceText, p.IsFree,
                     Owned = signedIn && licences.ContainsKey(p.Id), p.FileName,
-                    Sha256 = Convert.ToHexStringLower(SHA256.HashData(packages[p.Id])),
+                    Sha256 = hashes[p.Id],
                     SizeBytes = packages[p.Id].LongLength,
                     ClaimUrl = "https://pelnodor.net/licence.php?product=" + p.Id,
                 })
@@ -110,7 +112,7 @@ app.MapGet("/api/manager-release.php", (string? download) =>
     return Results.Json(new
     {
         data.Release.Version, data.Release.Notes, DownloadUrl = ReleaseDownloadUrl,
-        Sha256 = Convert.ToHexStringLower(SHA256.HashData(releaseFile)), SizeBytes = releaseFile.LongLength,
+        Sha256 = releaseHash, SizeBytes = releaseFile.LongLength,
     });
 });
 
