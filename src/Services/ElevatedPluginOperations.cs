@@ -253,10 +253,12 @@ internal static class ElevatedPluginOperations
                 string expectedHash = args[2];
                 var product = new HubProduct { FileName = args[3] };
                 string checkName = PluginInstaller.CheckName(product);
-                // The package is copied into a fresh folder under this process's temp path, and
-                // both hashing and unpacking read that copy. The file that passed the SHA-256
-                // check is therefore the one installed, even if the stage copy changes later.
-                string transferDir = Path.Combine(Path.GetTempPath(), "PelnoDorNET-Hub-Elevated", Guid.NewGuid().ToString("N"));
+                // The package is copied into a fresh, randomly named folder directly in the Windows
+                // temp folder, where unelevated processes can neither list nor change what this
+                // process writes, and both hashing and unpacking read that copy. The file that
+                // passed the SHA-256 check is therefore the one installed, even if the stage copy
+                // changes later.
+                string transferDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "PelnoDorNET-Hub-Elevated-" + Guid.NewGuid().ToString("N"));
                 try
                 {
                     Directory.CreateDirectory(transferDir);
