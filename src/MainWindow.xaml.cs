@@ -533,8 +533,12 @@ public partial class MainWindow : Window
             return;
         }
         tile.IsBusy = true;
-        // Each run gets its own temporary folder, which is deleted in the finally block.
-        var temp = Path.Combine(Path.GetTempPath(), "PelnoDorNET-Hub", Guid.NewGuid().ToString("N"));
+        // Each run gets its own temporary folder, which is deleted in the finally block. An elevated
+        // manager uses one directly in the Windows temp folder, so unelevated processes can't change
+        // the package after its SHA-256 check.
+        var temp = PluginInstaller.IsAdministrator()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp", "PelnoDorNET-Hub-" + Guid.NewGuid().ToString("N"))
+            : Path.Combine(Path.GetTempPath(), "PelnoDorNET-Hub", Guid.NewGuid().ToString("N"));
         try
         {
             // The server must supply a checksum. Without one, nothing is downloaded.
