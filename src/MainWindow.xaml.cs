@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 {
                     var owned = false;
                     var installed = _installed.FirstOrDefault(i => i.Id == product.Id);
-                    var version = installed is not null ? (owned ? product.Version : "Freeware") : (owned ? product.Version : "Freeware");
+                    var version = installed is not null ? InstalledProduct.TranslateVersion(installed, product) : (owned ? product.Version : "Freeware");
                     // The tile gets the matching installation record even when signed out, so its
                     // installed state still shows.
                     _products.Add(new ProductTile(product, owned, version, installed));
