@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         ProductsList.ItemsSource = _products;
         // The filter only runs when the view is refreshed, so UpdateVisibleCount must follow any
         // change to the search text, the tab or a tile's state.
-        CollectionViewSource.GetDefaultView(_products).Filter = FilterProduct!;
+        CollectionViewSource.GetDefaultView(_products).Filter = FilterProduct;
         // Records whose files no longer exist are dropped in memory here. The shorter list is
         // saved only at the next install or removal.
         _installed = LocalState.LoadInstalled().Where(PluginInstaller.IsOnDisk).ToList();

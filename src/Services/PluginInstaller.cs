@@ -165,7 +165,7 @@ public static class PluginInstaller
             }
             // With overwriteFiles false, a same-named file already in the extraction folder makes
             // extraction throw an IOException.
-            ZipFileExtensions.ExtractToDirectory(archive, extractionFolder, overwriteFiles: false);
+            archive.ExtractToDirectory(extractionFolder, overwriteFiles: false);
         }
         // Collects every folder and file in the extracted tree named exactly like the plugin,
         // ignoring case. A match inside a matched folder, such as the binary
