@@ -173,10 +173,10 @@ public static class PluginInstaller
         // not counted; two separate matches are rejected, as is an archive with none.
         var matches = Directory.EnumerateDirectories(extractionFolder, "*", SearchOption.AllDirectories).Where(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))
             .Concat(Directory.EnumerateFiles(extractionFolder, "*", SearchOption.AllDirectories).Where(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase))).ToList();
-        var targetPath = matches.Where(p => !matches.Any(m => p.StartsWith(m + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
-        if (targetPath.Count != 1)
-            throw new InvalidDataException($"Erwartetes Plugin '{name}' nicht eindeutig im ZIP gefunden (Treffer: {targetPath.Count}).");
-        var source = targetPath[0];
+        var targetPaths = matches.Where(p => !matches.Any(m => p.StartsWith(m + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
+        if (targetPaths.Count != 1)
+            throw new InvalidDataException($"Erwartetes Plugin '{name}' nicht eindeutig im ZIP gefunden (Treffer: {targetPaths.Count}).");
+        var source = targetPaths[0];
 
         var scopeFolder = FolderForScope(scope);
         Directory.CreateDirectory(scopeFolder);
